@@ -29,8 +29,9 @@ public sealed class EnumeratorTests
         {
             foreach (var file in new[] { "root.txt", "a/1.txt", "a/b/2.txt", "c/3.txt" })
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root.FullName, file))!);
-                File.WriteAllText(Path.Combine(root.FullName, file), file);
+                var path = Path.Combine(root.FullName, file);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.WriteAllText(path, file);
             }
             var builder = Serial.QuietHostBuilder();
             builder.Services.AddChannelBackgroundService<FileRecorder, (string, FileInfo)>();
