@@ -63,12 +63,14 @@ public class ChannelFolderEnumerator : ChannelBackgroundService<DirectoryInfo>
     protected override async Task ProcessItemAsync(DirectoryInfo folderInfo, CancellationToken cancellationToken)
     {
         ConsoleLog.Instance.WriteLine($"[Enumerate] Processing folder: {folderInfo.Name}");
-        var files = folderInfo.EnumerateFiles("*", SearchOption.AllDirectories);
+        // When the folders are enumerated recursively, deeper folders are items of their own, so
+        // only the files directly inside are taken here and each file is queued once.
+        var files = folderInfo.EnumerateFiles("*", _options == SearchOption.AllDirectories ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories);
         foreach (var file in files)
         {
             // The label is the file's directory relative to the processed folder: "." for files
-            // directly inside it, or a path such as sub/inner, with the platform separator, for
-            // deeper ones.
+            // directly inside it, or, with SearchOption.TopDirectoryOnly, a path such as sub/inner,
+            // with the platform separator, for deeper ones.
             var label = Path.GetRelativePath(folderInfo.FullName, file.Directory!.FullName);
             await _fileService.Writer.WriteAsync((label, file), cancellationToken).ConfigureAwait(false);
         }

@@ -36,6 +36,10 @@ public sealed class ConsoleLog : IAsyncDisposable, IDisposable
     private readonly Lock _waitMessageLock = new();
     private bool _enableSpinner;
     private int _flushIntervalMs = 100;
+    // Lines accepted by WriteLine and lines printed by the loop, so FlushLogsAsync knows when it
+    // is done.
+    private long _queued;
+    private long _printed;
     private string _waitMessage = "[INFO] Working...";
 
     public ConsoleLog(string waitMessage = "[INFO] Working...", bool enableSpinner = false, int flushIntervalMs = 100)
@@ -108,7 +112,11 @@ public sealed class ConsoleLog : IAsyncDisposable, IDisposable
     public bool WriteLine(string message)
     {
         // Null is queued as an empty line; returns false once the channel has been completed.
-        return _logChannel.Writer.TryWrite(message ?? string.Empty);
+        // Counted before the write, so a flush never waits on fewer lines than were queued.
+        Interlocked.Increment(ref _queued);
+        if (_logChannel.Writer.TryWrite(message ?? string.Empty)) return true;
+        Interlocked.Decrement(ref _queued);
+        return false;
     }
 
     /// <summary>
@@ -147,9 +155,14 @@ public sealed class ConsoleLog : IAsyncDisposable, IDisposable
         }
     }
 
-    public Task FlushLogsAsync()
+    /// <summary>
+    /// Waits until the loop has printed every line queued before this call, or has ended.
+    /// </summary>
+    public async Task FlushLogsAsync()
     {
-        return _flushTask;
+        var queued = Interlocked.Read(ref _queued);
+        while (Interlocked.Read(ref _printed) < queued && !_flushTask.IsCompleted)
+            await Task.Delay(10).ConfigureAwait(false);
     }
 
     private async Task FlushLoopAsync()
@@ -176,6 +189,7 @@ public sealed class ConsoleLog : IAsyncDisposable, IDisposable
                     }
 
                     Console.WriteLine(message);
+                    Interlocked.Increment(ref _printed);
                 }
 
                 // No spinner when output is redirected, because carriage returns would end up in

@@ -13,8 +13,9 @@ public sealed class ConsoleLogTests
         var log = new ConsoleLog(flushIntervalMs: 10);
 
         log.WriteLine("first");
-        // The loop prints on its own, before any stop.
-        await console.WaitForAsync("first");
+        // The loop prints on its own, before any stop, and a flush waits for it.
+        await log.FlushLogsAsync().WaitAsync(Serial.Patience);
+        Assert.Contains("first", console.Text);
 
         Parallel.For(0, 4, t =>
         {

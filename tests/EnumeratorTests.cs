@@ -21,8 +21,11 @@ public sealed class FileRecorder : ChannelFileEnumerator
 [Collection(Serial.Name)]
 public sealed class EnumeratorTests
 {
-    [Fact]
-    public async Task EachFileUnderEachSubfolderReachesTheFileServiceWithItsLabel()
+    [Theory]
+    // Recursively enumerated folders each hand on their own files; top folders hand on all below.
+    [InlineData(SearchOption.AllDirectories, ". a/1.txt|. a/b/2.txt|. c/3.txt")]
+    [InlineData(SearchOption.TopDirectoryOnly, ". a/1.txt|. c/3.txt|b a/b/2.txt")]
+    public async Task EachFileUnderEachSubfolderReachesTheFileServiceOnceWithItsLabel(SearchOption options, string expected)
     {
         var root = Directory.CreateTempSubdirectory();
         try
@@ -37,6 +40,7 @@ public sealed class EnumeratorTests
             builder.Services.AddChannelBackgroundService<FileRecorder, (string, FileInfo)>();
             builder.Services.AddSingleton<ChannelFileEnumerator>(sp => sp.GetRequiredService<FileRecorder>());
             builder.Services.AddSingleton(root);
+            builder.Services.AddSingleton(typeof(SearchOption), options);
             builder.Services.AddChannelBackgroundService<ChannelFolderEnumerator, DirectoryInfo>();
             using var host = builder.Build();
             var files = host.Services.GetRequiredService<FileRecorder>();
@@ -46,12 +50,10 @@ public sealed class EnumeratorTests
             await files.ExecuteTask!.WaitAsync(Serial.Patience);
             await host.StopAsync();
 
-            // a/b/2.txt comes once from a (label "b") and once from a/b itself (label ".").
-            string[] expected = [". a/1.txt", ". a/b/2.txt", ". c/3.txt", "b a/b/2.txt"];
             var received = files.Received
                 .Select(r => r.Item1 + " " + Path.GetRelativePath(root.FullName, r.Item2.FullName))
                 .Order(StringComparer.Ordinal);
-            Assert.Equal(expected, received);
+            Assert.Equal(expected.Split('|'), received);
         }
         finally
         {
