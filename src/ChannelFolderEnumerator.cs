@@ -33,7 +33,7 @@ public class ChannelFolderEnumerator : ChannelBackgroundService<DirectoryInfo>
     /// <param name="options">A value that determines whether the enumeration includes subdirectories and their contents recursively or only
     /// the top-level directories. Specify SearchOption.AllDirectories to enumerate recursively; otherwise, use
     /// SearchOption.TopDirectoryOnly.</param>
-    public ChannelFolderEnumerator(ChannelFileEnumerator fileService, DirectoryInfo folder, string mask = "*", SearchOption options = SearchOption.AllDirectories) : base()
+    public ChannelFolderEnumerator(ChannelFileEnumerator fileService, DirectoryInfo folder, string mask = "*", SearchOption options = SearchOption.AllDirectories)
     {
         _fileService = fileService;
         _folder = folder;
@@ -51,12 +51,11 @@ public class ChannelFolderEnumerator : ChannelBackgroundService<DirectoryInfo>
         {
             // Workers have not started yet, so every folder is queued here first. The default
             // unbounded channel keeps this from blocking.
-            await this.Writer.WriteAsync(folder, cancellationToken).ConfigureAwait(false);
+            await Writer.WriteAsync(folder, cancellationToken).ConfigureAwait(false);
         }
         // Completing the writer lets workers finish once the queue is drained, which is what
         // allows ExecuteAsync to reach OnCompletedAsync.
-        this.Writer.TryComplete();
-        await Task.CompletedTask;
+        Writer.TryComplete();
     }
 
     /// <inheritdoc/>
@@ -74,7 +73,6 @@ public class ChannelFolderEnumerator : ChannelBackgroundService<DirectoryInfo>
             var label = Path.GetRelativePath(folderInfo.FullName, file.Directory!.FullName);
             await _fileService.Writer.WriteAsync((label, file), cancellationToken).ConfigureAwait(false);
         }
-        await Task.CompletedTask;
     }
 
     /// <inheritdoc/>
