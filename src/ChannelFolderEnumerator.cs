@@ -19,7 +19,7 @@ public class ChannelFolderEnumerator : ChannelBackgroundService<DirectoryInfo>
     private readonly ChannelFileEnumerator _fileService;
     private readonly DirectoryInfo _folder;
     private readonly string _mask;
-    private readonly SearchOption _options;
+    private readonly SearchOption _searchOption;
 
     /// <summary>
     /// Initializes a new instance of the ChannelFolderEnumerator class, which enumerates folders using an asynchronous
@@ -38,7 +38,7 @@ public class ChannelFolderEnumerator : ChannelBackgroundService<DirectoryInfo>
         _fileService = fileService;
         _folder = folder;
         _mask = mask;
-        _options = options;
+        _searchOption = options;
     }
 
     /// <inheritdoc/>
@@ -46,7 +46,7 @@ public class ChannelFolderEnumerator : ChannelBackgroundService<DirectoryInfo>
     {
         // Only subdirectories are enumerated, never the root folder itself. The enumeration is
         // lazy, so I/O errors surface during the loop.
-        var folders = _folder.EnumerateDirectories(_mask, _options);
+        var folders = _folder.EnumerateDirectories(_mask, _searchOption);
         foreach (var folder in folders)
         {
             // Workers have not started yet, so every folder is queued here first. The default
@@ -64,7 +64,7 @@ public class ChannelFolderEnumerator : ChannelBackgroundService<DirectoryInfo>
         ConsoleLog.Instance.WriteLine($"[Enumerate] Processing folder: {folderInfo.Name}");
         // When the folders are enumerated recursively, deeper folders are items of their own, so
         // only the files directly inside are taken here and each file is queued once.
-        var files = folderInfo.EnumerateFiles("*", _options == SearchOption.AllDirectories ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories);
+        var files = folderInfo.EnumerateFiles("*", _searchOption == SearchOption.AllDirectories ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories);
         foreach (var file in files)
         {
             // The label is the file's directory relative to the processed folder: "." for files
