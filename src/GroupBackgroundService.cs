@@ -61,7 +61,7 @@ public abstract class GroupBackgroundService(IHostApplicationLifetime appLifetim
 
         var targetFolder = string.IsNullOrWhiteSpace(applicationFolder)
             ? AppContext.BaseDirectory
-            : applicationFolder!;
+            : applicationFolder;
 
         Directory.CreateDirectory(targetFolder);
 
