@@ -8,8 +8,8 @@ namespace Galvaza.Shared.BackgroundService;
 /// Provides extension methods for registering background services in an <see cref="IServiceCollection"/>.
 /// </summary>
 /// <remarks>These extension methods simplify the registration and configuration of <see cref="ChannelBackgroundService{T}"/>
-/// and <see cref="ConsoleLogBackgroundService"/> instances as hosted services in an .NET DepencensyInjection. Use these methods to
-/// enable background processing of work items or console logging] without manual service wiring. The methods support
+/// and <see cref="ConsoleLogBackgroundService"/> instances as hosted services in a .NET dependency injection container. Use these methods to
+/// enable background processing of work items or console logging without manual service wiring. The methods support
 /// customization of channel options and worker count, and ensure that background services are properly registered for
 /// dependency injection and lifecycle management.</remarks>
 public static class BackgroundServiceCollectionExtensions

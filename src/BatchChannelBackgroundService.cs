@@ -62,7 +62,7 @@ public abstract class BatchChannelBackgroundService<T>(
     /// required before execution starts.
     /// </summary>
     /// <remarks>Override this method to prepare resources, perform asynchronous setup, or validate configuration
-    /// before the background service starts processing. The base implementation does nothing."</remarks>
+    /// before the background service starts processing. The base implementation does nothing.</remarks>
     /// <param name="cancellationToken">A cancellation token that can be used to signal that the initialization should be stopped gracefully.</param>
     /// <returns>A task that represents the asynchronous initialization operation.</returns>
     protected virtual Task OnBeforeStartedAsync(CancellationToken cancellationToken) => Task.CompletedTask;
@@ -89,9 +89,9 @@ public abstract class BatchChannelBackgroundService<T>(
     /// <remarks>This method is intended to be overridden by derived classes to implement custom background
     /// processing logic. The processing loop batches items for efficiency, invokes completion hooks, and ensures
     /// pending items are handled when shutting down. The method respects cancellation requests and ensures that
-    /// resources are cleaned up even if processing is interrupted."</remarks>
+    /// resources are cleaned up even if processing is interrupted.</remarks>
     /// <param name="stoppingToken">A cancellation token that can be used to signal that the background service should stop processing.</param>
-    /// <returns>A task that represents the asynchronous operation."</returns>
+    /// <returns>A task that represents the asynchronous operation.</returns>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         // This runs outside the try, so if it throws, neither the final drain nor OnCompletedAsync
